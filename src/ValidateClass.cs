@@ -11,6 +11,7 @@ using bms.Common.Model;
 using bms.Common.Util;
 using SOLDERALog;
 using IIS;
+using SOLDERA.NormalizeBI.IIS.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,6 +84,7 @@ namespace SOLDERA.NormalizeBI
                 string nativeIISErrMsg = ValidateNativeIIS();
                 if (!string.IsNullOrWhiteSpace(nativeIISErrMsg))
                 {
+                    NormalizeBIWizard.GetInstance().ValidateMessage = nativeIISErrMsg;
                     return false;
                 }
 
@@ -140,6 +142,35 @@ namespace SOLDERA.NormalizeBI
             NormalizeBIWizard.GetInstance().ValidateMessage = ValidateNativeIIS();
             if (!string.IsNullOrWhiteSpace(NormalizeBIWizard.GetInstance().ValidateMessage))
             {
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>The signing certificate file opens with its password as a certificate with a private key.</summary>
+        public static bool ValidateSAML()
+        {
+            SAMLConfigWizard saml = NormalizeBIWizard.GetInstance().MySAML;
+            if (!File.Exists(saml.SigningCertificateFile))
+            {
+                NormalizeBIWizard.GetInstance().ValidateMessage = string.Format(Common.GetValueFromXAML("SAMLCertificateFileNotFound"), saml.SigningCertificateFile);
+                return false;
+            }
+            try
+            {
+                using (X509Certificate2 cert = new X509Certificate2(saml.SigningCertificateFile, saml.SigningCertificatePassword))
+                {
+                    if (!cert.HasPrivateKey)
+                    {
+                        NormalizeBIWizard.GetInstance().ValidateMessage = Common.GetValueFromXAML("SAMLCertificateNoPrivateKey");
+                        return false;
+                    }
+                }
+            }
+            catch (CryptographicException ex)
+            {
+                SOLDERALogger.SETUP.Error("Error occurred when opening the SAML signing certificate: ", ex);
+                NormalizeBIWizard.GetInstance().ValidateMessage = string.Format(Common.GetValueFromXAML("SAMLCertificateCannotOpen"), ex.Message);
                 return false;
             }
             return true;

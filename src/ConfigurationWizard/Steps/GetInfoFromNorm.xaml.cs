@@ -11,8 +11,6 @@ using SOLDERA.NormalizeBI.Model;
 using SOLDERALog;
 using SOLDERA.NormalizeBI.ConfigurationWizard.I18N;
 using SOLDERA.NormalizeBI.Model.UpgradeService;
-using SOLDERA.NormalizeBI.Setup.BLL.Upgrade;
-using bms.Common.Exceptions;
 
 namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
 {
@@ -112,6 +110,7 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
         {
             // Sets the validation delegate used while this page is the current step.
             ValidateClass.vd = new MyDelegate(ValidateClass.ValidateNormService);
+            NormalizeBIWizard.GetInstance().NormalizeWebAccount.Password = passwordBox.Password;
         }
         #endregion
 
@@ -121,6 +120,7 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
         /// </summary>
         public void ReadProperty()
         {
+            passwordBox.Password = NormalizeBIWizard.GetInstance().NormalizeWebAccount.Password;
             // Index 0 is HTTP and 1 is HTTPS, in the order of the items in the XAML.
             if (!SOLDERA.NormalizeBI.ConfigurationWizard.Module.NormalizeBIWizard.GetInstance().NormalizeWebAccount.IsHttps)
             {
@@ -215,8 +215,8 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
             else
             {
 
-                this.nextStep = Service.GetService();
-                Service.GetService().PreStep = this;
+                this.nextStep = ServiceWhenSAMLEnabled.GetService();
+                ServiceWhenSAMLEnabled.GetService().PreStep = this;
             }
 
             string hPort = ((ComboBoxItem)ComboBoxHttp.SelectedItem).Content.ToString().Trim();

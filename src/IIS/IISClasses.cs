@@ -1,0 +1,79 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using bms.Common.Model;
+using Microsoft.Web.Administration;
+using SOLDERA.NormalizeBI.ConfigurationWizard.Module;
+
+namespace SOLDERA.NormalizeBI.IIS.Models
+{
+    public class IISServer
+    {
+        public List<string> Sites
+        {
+            get { return new ServerManager().Sites.Select(s => s.Name).ToList(); }
+        }
+
+        /// <summary>"Port" and "Protocol" of the chosen web site's first binding.</summary>
+        public DataItem GetPortNProtocol()
+        {
+            string siteName = NormalizeBIWizard.GetInstance().WebServer.IISWebSite;
+            Binding binding = new ServerManager().Sites.First(s => s.Name == siteName).Bindings.First();
+            return new DataItem { { "Port", binding.BindingInformation.Split(':')[1] }, { "Protocol", binding.Protocol } };
+        }
+
+        public void EnableClientCertificateMappingAuthentication()
+        {
+            ServerManager manager = new ServerManager();
+            manager.GetApplicationHostConfiguration().GetSection("system.webServer/security/authentication/clientCertificateMappingAuthentication")["enabled"] = true;
+            manager.CommitChanges();
+        }
+    }
+}
+
+namespace IIS
+{
+    public class IISSite
+    {
+        private readonly string name;
+
+        public IISSite(string name)
+        {
+            this.name = name;
+        }
+
+        /// <summary>Whether the site's first binding is https.</summary>
+        public bool IsSSLWebSite()
+        {
+            Site site = new ServerManager().Sites.First(s => s.Name == name);
+            return site.Bindings.Count > 0 && site.Bindings[0].Protocol == "https";
+        }
+
+        public void UpdateUploadReadAheadSize(int size)
+        {
+            ServerManager manager = new ServerManager();
+            manager.GetApplicationHostConfiguration().GetSection("system.webServer/serverRuntime", name)["uploadReadAheadSize"] = size;
+            manager.CommitChanges();
+        }
+    }
+}
+
+namespace SOLDERA.NormalizeBI.IIS
+{
+    public class WebServer
+    {
+        /// <summary>Whether the IIS component is installed (its configuration is there).</summary>
+        public bool IsIISEnabled
+        {
+            get { return File.Exists(ServerManager.ApplicationHostConfigPath); }
+        }
+
+        public List<string> Sites
+        {
+            get { return new Models.IISServer().Sites; }
+        }
+
+        /// <summary>The web site the User Console is set up on.</summary>
+        public string IISWebSite { get; set; }
+    }
+}

@@ -51,7 +51,11 @@ namespace DataPlatform
         {
             string path = context.Request.Url.AbsolutePath.TrimEnd('/');
             string body = null;
-            if (!SignedIn(context.Request)) context.Response.StatusCode = 401;
+            if (!SignedIn(context.Request))
+            {
+                context.Response.StatusCode = 401;
+                context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"Data Platform\"");
+            }
             else if (path.EndsWith("/api/SecuritySetting")) body = AsString(File.ReadAllText(Path.Combine(dataFolder, "SecuritySetting.xml")));
             else if (path.EndsWith("/api/License"))
                 body = AsString("<ValueDict><ValueItem Key=\"IsTrial\" Value=\"false\" /><ValueItem Key=\"HasAnalyze\" Value=\"false\" /><ValueItem Key=\"HasConsole\" Value=\"false\" /></ValueDict>");

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Serialization;
+using bms.Common.License;
 using bms.Common.Model;
 using bms.Common.Util;
 using Microsoft.Web.Administration;
@@ -177,9 +178,10 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Module
             DatabaseType = ConnectionType == ConnectionType.Oracle ? NDBDatabasetype.Oracle : NDBDatabasetype.SQLServer;
         }
 
+        /// <summary>Registers the licence keys of the installation with the licence service.</summary>
         public void CopyRegisterLicense()
         {
-            throw new NotImplementedException();
+            LicenseService.Register(Path.Combine(NormalizeBIBLL.GetInstallPath(), "Bin", "License"));
         }
 
         /// <summary>"" when the chosen site allows anonymous access, else the problem in words.</summary>

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
 using bms.Common.License;
 using bms.Common.Model;
 using Microsoft.Web.Administration;
@@ -39,9 +41,65 @@ namespace SOLDERA.NormalizeBI.Setup.BLL
         #endregion
 
         #region Data Platform
-        public static string GetNormalizeInfo(string url, string user, string password, string domain, int timeout) { throw new NotImplementedException(); }
-        public static string GetNormalizeInfo(string url, string user, string password, string domain, int timeout, string logUrl, bool isLocal) { throw new NotImplementedException(); }
-        public static LicenseInfo GetPentahoLicense() { throw new NotImplementedException(); }
+        /// <summary>GETs the url with the account (HTTP authentication); the body, or "Error: ..." on failure.</summary>
+        public static string GetNormalizeInfo(string url, string user, string password, string domain, int timeout)
+        {
+            try
+            {
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.Timeout = timeout;
+                request.Credentials = new NetworkCredential(user, password, domain);
+                return Read(request);
+            }
+            catch (Exception ex)
+            {
+                return "Error: " + ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// As above where the Data Platform asks for HTTP authentication (isLocal); else signs in by posting
+        /// the account to logUrl and GETs the url with that session's cookie.
+        /// </summary>
+        public static string GetNormalizeInfo(string url, string user, string password, string domain, int timeout, string logUrl, bool isLocal)
+        {
+            if (isLocal)
+                return GetNormalizeInfo(url, user, password, domain, timeout);
+            try
+            {
+                CookieContainer cookies = new CookieContainer();
+                HttpWebRequest login = (HttpWebRequest)WebRequest.Create(logUrl);
+                login.Method = "POST";
+                login.Timeout = timeout;
+                login.CookieContainer = cookies;
+                login.ContentType = "application/x-www-form-urlencoded";
+                string account = string.IsNullOrEmpty(domain) ? user : domain + "\\" + user;
+                byte[] body = Encoding.UTF8.GetBytes("username=" + Uri.EscapeDataString(account ?? "") + "&password=" + Uri.EscapeDataString(password ?? ""));
+                using (Stream stream = login.GetRequestStream())
+                    stream.Write(body, 0, body.Length);
+                login.GetResponse().Dispose();
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.Timeout = timeout;
+                request.CookieContainer = cookies;
+                return Read(request);
+            }
+            catch (Exception ex)
+            {
+                return "Error: " + ex.Message;
+            }
+        }
+
+        private static string Read(HttpWebRequest request)
+        {
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                return reader.ReadToEnd();
+        }
+
+        public static LicenseInfo GetPentahoLicense()
+        {
+            return LicenseService.GetLicense("Welrotec User Console");
+        }
         #endregion
 
         #region databases

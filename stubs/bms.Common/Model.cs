@@ -89,6 +89,7 @@ namespace bms.Common.Model
     }
 
     /// <summary>A list of key/value pairs that XmlSerializer can carry.</summary>
+    [XmlRoot("ValueDict")]
     public class ValueDict : List<ValueItem>
     {
         public T GetDictVal<T>(string key)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,6 +8,7 @@ using System.Text;
 using bms.Common.License;
 using bms.Common.Model;
 using Microsoft.Web.Administration;
+using SOLDERALog;
 
 namespace SOLDERA.NormalizeBI.Setup.BLL
 {
@@ -103,21 +105,155 @@ namespace SOLDERA.NormalizeBI.Setup.BLL
         #endregion
 
         #region databases
-        public static bool TestConnection(DBConnectionBase db) { throw new NotImplementedException(); }
-        public static bool IsNormalizePublishSchema(DBConnectionBase db) { throw new NotImplementedException(); }
-        public static bool IsSupportedPublishVersion(DBConnectionBase db, string version) { throw new NotImplementedException(); }
-        public static bool TestOracleHasPrivilege(DBConnectionBase db, string privilege) { throw new NotImplementedException(); }
-        public static bool IsNormalizeDWSchema(DBConnectionBase db) { throw new NotImplementedException(); }
-        public static bool TestIsDBA(DBConnectionBase db) { throw new NotImplementedException(); }
-        public static bool IsSupportSQLAuth(DBConnectionSQLServer db) { throw new NotImplementedException(); }
-        public static bool HasAccountBeUsedByOther(DBConnectionSQLServer dba, DBConnectionSQLServer db) { throw new NotImplementedException(); }
-        public static bool SchemaExists(DBConnectionBase db, string schema) { throw new NotImplementedException(); }
-        public static string GetDWDBVersion(DBConnectionBase db) { throw new NotImplementedException(); }
-        public static bool IsOracle18C(DBConnectionBase db) { throw new NotImplementedException(); }
-        public static bool IsOracle19C(DBConnectionBase db) { throw new NotImplementedException(); }
-        public static bool IsUpgradeFileTabExist(DBConnectionBase db, string table) { throw new NotImplementedException(); }
-        public static string FindUpgradeFiles(DBConnectionBase db, bool isFolder, string fileName) { throw new NotImplementedException(); }
-        public static string ConvertBinaryToString(string binary) { throw new NotImplementedException(); }
+        internal const string TableCountSQLServer = "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @p0";
+        internal const string TableCountOracle = "SELECT COUNT(*) FROM USER_TABLES WHERE TABLE_NAME = :p0";
+        internal const string PublishVersion = "SELECT VERSION FROM PUBLISH_VERSION";
+        internal const string DWVersion = "SELECT VERSION FROM DW_VERSION";
+        internal const string OraclePrivilege = "SELECT COUNT(*) FROM SESSION_PRIVS WHERE PRIVILEGE = :p0";
+        internal const string IsDBASQLServer = "SELECT IS_SRVROLEMEMBER('sysadmin')";
+        internal const string IsDBAOracle = "SELECT COUNT(*) FROM SESSION_ROLES WHERE ROLE = 'DBA'";
+        internal const string IntegratedSecurityOnly = "SELECT SERVERPROPERTY('IsIntegratedSecurityOnly')";
+        internal const string LoginOfOtherDatabase = "SELECT COUNT(*) FROM sys.server_principals WHERE name = @p0 AND default_database_name <> @p1";
+        internal const string DatabaseCount = "SELECT COUNT(*) FROM sys.databases WHERE name = @p0";
+        internal const string OracleUserCount = "SELECT COUNT(*) FROM ALL_USERS WHERE USERNAME = :p0";
+        internal const string OracleVersion = "SELECT VERSION FROM PRODUCT_COMPONENT_VERSION WHERE PRODUCT LIKE 'Oracle Database%'";
+        internal const string UpgradeFileSQLServer = "SELECT CONVERT(VARCHAR(MAX), FILE_CONTENT, 2) FROM ANALYZE_FILES WHERE FILE_NAME = @p0 AND IS_FOLDER = @p1";
+        internal const string UpgradeFileOracle = "SELECT RAWTOHEX(FILE_CONTENT) FROM ANALYZE_FILES WHERE FILE_NAME = :p0 AND IS_FOLDER = :p1";
+
+        /// <summary>Runs the server kind's SQL with the values as parameters p0, p1...; a server fault is a SetupException (500).</summary>
+        private static object Scalar(DBConnectionBase db, string sqlServer, string oracle, params object[] args)
+        {
+            bool isOracle = db.ConnectionType == ConnectionType.Oracle;
+            try
+            {
+                using (IDbConnection conn = db.CreateConnection())
+                {
+                    conn.Open();
+                    IDbCommand command = conn.CreateCommand();
+                    command.CommandText = isOracle ? oracle : sqlServer;
+                    for (int i = 0; i < args.Length; i++)
+                    {
+                        IDbDataParameter parameter = command.CreateParameter();
+                        parameter.ParameterName = (isOracle ? ":p" : "@p") + i;
+                        parameter.Value = args[i];
+                        command.Parameters.Add(parameter);
+                    }
+                    object value = command.ExecuteScalar();
+                    return value is DBNull ? null : value;
+                }
+            }
+            catch (Exception ex)
+            {
+                SOLDERALogger.SETUP.Error("Database error: ", ex);
+                throw new SetupException(500, ex.Message, ex);
+            }
+        }
+
+        private static bool IsPositive(object value)
+        {
+            return value != null && Convert.ToInt32(value) > 0;
+        }
+
+        private static bool TableExists(DBConnectionBase db, string table)
+        {
+            return IsPositive(Scalar(db, TableCountSQLServer, TableCountOracle, table));
+        }
+
+        public static bool TestConnection(DBConnectionBase db)
+        {
+            try
+            {
+                using (IDbConnection conn = db.CreateConnection())
+                    conn.Open();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                SOLDERALogger.SETUP.Error("Connecting to the database failed: ", ex);
+                return false;
+            }
+        }
+
+        public static bool IsNormalizePublishSchema(DBConnectionBase db)
+        {
+            return TableExists(db, "PUBLISH_VERSION");
+        }
+
+        /// <summary>Whether the publish database's version is at least the given one.</summary>
+        public static bool IsSupportedPublishVersion(DBConnectionBase db, string version)
+        {
+            Version stored;
+            return Version.TryParse(Convert.ToString(Scalar(db, PublishVersion, PublishVersion)), out stored) && stored >= new Version(version);
+        }
+
+        public static bool TestOracleHasPrivilege(DBConnectionBase db, string privilege)
+        {
+            return IsPositive(Scalar(db, null, OraclePrivilege, privilege));
+        }
+
+        public static bool IsNormalizeDWSchema(DBConnectionBase db)
+        {
+            return TableExists(db, "DW_VERSION");
+        }
+
+        public static bool TestIsDBA(DBConnectionBase db)
+        {
+            return IsPositive(Scalar(db, IsDBASQLServer, IsDBAOracle));
+        }
+
+        /// <summary>Whether the server allows SQL Server authentication (mixed mode).</summary>
+        public static bool IsSupportSQLAuth(DBConnectionSQLServer db)
+        {
+            return !IsPositive(Scalar(db, IntegratedSecurityOnly, null));
+        }
+
+        /// <summary>Whether the login of db already serves a database other than its catalog.</summary>
+        public static bool HasAccountBeUsedByOther(DBConnectionSQLServer dba, DBConnectionSQLServer db)
+        {
+            return IsPositive(Scalar(dba, LoginOfOtherDatabase, null, db.User, db.Catalog));
+        }
+
+        /// <summary>Whether the schema (SQL Server: the database; Oracle: the user) exists.</summary>
+        public static bool SchemaExists(DBConnectionBase db, string schema)
+        {
+            return IsPositive(Scalar(db, DatabaseCount, OracleUserCount, db.ConnectionType == ConnectionType.Oracle ? schema.ToUpperInvariant() : schema));
+        }
+
+        public static string GetDWDBVersion(DBConnectionBase db)
+        {
+            return Convert.ToString(Scalar(db, DWVersion, DWVersion));
+        }
+
+        public static bool IsOracle18C(DBConnectionBase db)
+        {
+            return Convert.ToString(Scalar(db, null, OracleVersion)).StartsWith("18.");
+        }
+
+        public static bool IsOracle19C(DBConnectionBase db)
+        {
+            return Convert.ToString(Scalar(db, null, OracleVersion)).StartsWith("19.");
+        }
+
+        public static bool IsUpgradeFileTabExist(DBConnectionBase db, string table)
+        {
+            return TableExists(db, table);
+        }
+
+        /// <summary>The stored content of the old installation's file, as hexadecimal text.</summary>
+        public static string FindUpgradeFiles(DBConnectionBase db, bool isFolder, string fileName)
+        {
+            return Convert.ToString(Scalar(db, UpgradeFileSQLServer, UpgradeFileOracle, fileName, isFolder ? 1 : 0));
+        }
+
+        /// <summary>Hexadecimal text (with or without 0x) as the UTF-8 text it encodes.</summary>
+        public static string ConvertBinaryToString(string binary)
+        {
+            string hex = binary.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? binary.Substring(2) : binary;
+            byte[] bytes = new byte[hex.Length / 2];
+            for (int i = 0; i < bytes.Length; i++)
+                bytes[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+            return Encoding.UTF8.GetString(bytes);
+        }
         #endregion
 
         #region directory

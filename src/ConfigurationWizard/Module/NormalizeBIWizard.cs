@@ -204,9 +204,13 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Module
             return allowed ? "" : string.Format("Request Filtering of the web site [{0}] denies the file name extension .dll.", WebServer.IISWebSite);
         }
 
+        /// <summary>Keeps the directory DN of the service account where a directory signs users in.</summary>
         public void SetAccountDN()
         {
-            throw new NotImplementedException();
+            ApplicationAuth auth = UserAuthentication;
+            if (string.IsNullOrWhiteSpace(ServiceUserName) || (auth != ApplicationAuth.LDAP && auth != ApplicationAuth.AD && auth != ApplicationAuth.WINNLB && auth != ApplicationAuth.CAC))
+                return;
+            CurrentNormalizeConfig.NBI.NBIApplication.ServiceUserDN = LDAPADUtil.GetUserDN(MyLDAP.currentLDAP, ServiceUserName);
         }
     }
 }

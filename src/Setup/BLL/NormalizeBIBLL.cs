@@ -4,9 +4,12 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using bms.Common.License;
 using bms.Common.Model;
+using bms.Common.Util;
 using Microsoft.Web.Administration;
 using SOLDERALog;
 
@@ -257,10 +260,54 @@ namespace SOLDERA.NormalizeBI.Setup.BLL
         #endregion
 
         #region directory
-        public static bool TestLDAPConnection(LDAPConfig ldap) { throw new NotImplementedException(); }
-        public static string GetTempPath() { throw new NotImplementedException(); }
-        public static bool ImportCertificate2Local(string certificateFile, LDAPConfig ldap) { throw new NotImplementedException(); }
-        public static bool IsNBIAdminUser(Model.NBIApplication application) { throw new NotImplementedException(); }
+        /// <summary>Whether the directory account binds and searches.</summary>
+        public static bool TestLDAPConnection(LDAPConfig ldap)
+        {
+            try
+            {
+                LDAPADUtil.GetLDAPUserLimit(ldap, 1, "*", 0);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                SOLDERALogger.SETUP.Error("Connecting to LDAP failed: ", ex);
+                return false;
+            }
+        }
+
+        public static string GetTempPath()
+        {
+            return Path.Combine(Path.GetTempPath(), "NormalizeBI");
+        }
+
+        /// <summary>Adds the directory's root CA to the machine's trusted root store; false when the file is no certificate.</summary>
+        public static bool ImportCertificate2Local(string certificateFile, LDAPConfig ldap)
+        {
+            X509Certificate2 certificate;
+            try
+            {
+                // The file holds the certificate's text; read as text so that a byte order mark is left out.
+                certificate = new X509Certificate2(Encoding.UTF8.GetBytes(File.ReadAllText(certificateFile)));
+            }
+            catch (CryptographicException ex)
+            {
+                SOLDERALogger.SETUP.Error("The file is no certificate: ", ex);
+                return false;
+            }
+            X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(certificate);
+            store.Close();
+            ldap.IsCertificateSucceed = true;
+            return true;
+        }
+
+        /// <summary>Whether the service user is in a group mapped to Admin.</summary>
+        public static bool IsNBIAdminUser(Model.NBIApplication application)
+        {
+            List<string> groups = LDAPADUtil.GetLDAPGroup(application.LDAP, application.ServiceUserName);
+            return application.GroupRoleMaps.Any(m => m.AuthName == "Admin" && groups.Contains(m.GroupName, StringComparer.OrdinalIgnoreCase));
+        }
         #endregion
     }
 }

@@ -100,6 +100,10 @@ namespace Tests
             wizard.WebServer.IISWebSite = "Default Web Site";
             Assert.Contains("Anonymous Authentication", wizard.CheckIISAnonymousAuthentication());
             Assert.Contains(".dll", wizard.CheckRequestfilteringfordll());
+
+            wizard.WebServer.IISWebSite = "User Console";
+            Edit(doc => doc.Root.Element("system.webServer").Descendants("fileExtensions").Single().SetAttributeValue("allowUnlisted", "false"));
+            Assert.Contains(".dll", wizard.CheckRequestfilteringfordll());
         }
 
         [Fact]

@@ -160,11 +160,12 @@ namespace Microsoft.Web.Administration
         {
             foreach (XElement owner in owners)
                 AddRange(owner.Elements("add").Select(e => e.Attributes().ToDictionary(a => a.Name.LocalName, a => a.Value)));
-            Attributes = owners.Select(o => o.Attributes().ToDictionary(a => a.Name.LocalName, a => a.Value)).FirstOrDefault()
-                ?? new Dictionary<string, string>();
+            Attributes = new Dictionary<string, string>();
+            foreach (XAttribute attribute in owners.SelectMany(o => o.Attributes()))
+                if (!Attributes.ContainsKey(attribute.Name.LocalName)) Attributes[attribute.Name.LocalName] = attribute.Value;
         }
 
-        /// <summary>The attributes of the collection's own element.</summary>
+        /// <summary>The attributes of the collection's own element (the location's first).</summary>
         public Dictionary<string, string> Attributes { get; private set; }
     }
 }

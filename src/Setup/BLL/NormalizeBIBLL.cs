@@ -34,7 +34,8 @@ namespace SOLDERA.NormalizeBI.Setup.BLL
         /// <summary>Whether IIS's native configuration opens; its fault is thrown on.</summary>
         public static bool IsNativeIISavailable()
         {
-            return new ServerManager() != null;
+            new ServerManager().Dispose();
+            return true;
         }
 
         /// <summary>Whether the Client Certificate Mapping Authentication module is installed.</summary>

@@ -132,5 +132,22 @@ namespace Tests
                 wizard.MyLDAP.currentLDAP.ChangedGroupRoleMap);
             Assert.Equal(3, wizard.CurrentNormalizeConfig.NBI.NBIApplication.GroupRoleMaps.Count);
         }
+
+        [Fact]
+        public void SavedSettingsLoadAsXmlAndStartARerun()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(NormalizeBIWizard.ConfigFile));
+            wizard.Memory_Module.MemorySize = 5120;
+            wizard.Memory_Module.SearchMemorySize = 2560;
+            try
+            {
+                wizard.Save();
+                new System.Xml.XmlDocument().Load(NormalizeBIWizard.ConfigFile);
+                NormalizeBIWizard rerun = (NormalizeBIWizard)Activator.CreateInstance(typeof(NormalizeBIWizard), true);
+                Assert.Equal(5120, rerun.Memory_Module.MemorySize);
+                Assert.Equal(2560, rerun.Memory_Module.SearchMemorySize);
+            }
+            finally { File.Delete(NormalizeBIWizard.ConfigFile); }
+        }
     }
 }

@@ -113,5 +113,12 @@ namespace Tests
             Assert.Equal("8443", item.GetStrValueByKey("Port"));
             Assert.Equal("https", item.GetStrValueByKey("Protocol"));
         }
+
+        [Fact]
+        public void GetPortNProtocolReadsThePortOfAnIpv6Binding()
+        {
+            Edit(doc => doc.Descendants("binding").First().SetAttributeValue("bindingInformation", "[::1]:8443:"));
+            Assert.Equal("8443", new IISServer().GetPortNProtocol().GetStrValueByKey("Port"));
+        }
     }
 }

@@ -1,5 +1,5 @@
+using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using bms.Common.Model;
 using Microsoft.Web.Administration;
@@ -14,12 +14,12 @@ namespace SOLDERA.NormalizeBI.IIS.Models
             get { return new ServerManager().Sites.Select(s => s.Name).ToList(); }
         }
 
-        /// <summary>"Port" and "Protocol" of the chosen web site's first binding.</summary>
+        /// <summary>"Port" (before the binding's last colon, which the host name follows) and "Protocol" of the chosen web site's first binding.</summary>
         public DataItem GetPortNProtocol()
         {
             string siteName = NormalizeBIWizard.GetInstance().WebServer.IISWebSite;
             Binding binding = new ServerManager().Sites.First(s => s.Name == siteName).Bindings.First();
-            return new DataItem { { "Port", binding.BindingInformation.Split(':')[1] }, { "Protocol", binding.Protocol } };
+            return new DataItem { { "Port", binding.BindingInformation.Remove(binding.BindingInformation.LastIndexOf(':')).Split(':').Last() }, { "Protocol", binding.Protocol } };
         }
 
         public void EnableClientCertificateMappingAuthentication()
@@ -62,10 +62,21 @@ namespace SOLDERA.NormalizeBI.IIS
 {
     public class WebServer
     {
-        /// <summary>Whether the IIS component is installed (its configuration is there).</summary>
+        /// <summary>Whether the IIS component is installed (its configuration opens).</summary>
         public bool IsIISEnabled
         {
-            get { return File.Exists(ServerManager.ApplicationHostConfigPath); }
+            get
+            {
+                try
+                {
+                    new ServerManager().GetApplicationHostConfiguration();
+                    return true;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }
         }
 
         public List<string> Sites

@@ -6,15 +6,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration
 {
     public class ServerManager : IDisposable
     {
-        private readonly XDocument document;
+        private XDocument document;
 
-        public static string ApplicationHostConfigPath
+        private static string ApplicationHostConfigPath
         {
             get
             {
@@ -23,33 +24,29 @@ namespace Microsoft.Web.Administration
             }
         }
 
-        public ServerManager()
+        /// <summary>IIS's configuration, read when first used: it fails there where IIS is not installed.</summary>
+        private XDocument Document
         {
-            document = XDocument.Load(ApplicationHostConfigPath);
-        }
-
-        public bool IsApplicationHost
-        {
-            get { return document.Root.Element("system.applicationHost") != null; }
+            get { return document ?? (document = XDocument.Load(ApplicationHostConfigPath)); }
         }
 
         public List<Site> Sites
         {
             get
             {
-                XElement sites = Element(document.Root, "system.applicationHost/sites", false);
+                XElement sites = Element(Document.Root, "system.applicationHost/sites", false);
                 return sites == null ? new List<Site>() : sites.Elements("site").Select(s => new Site(s)).ToList();
             }
         }
 
         public Configuration GetApplicationHostConfiguration()
         {
-            return new Configuration(document);
+            return new Configuration(Document);
         }
 
         public void CommitChanges()
         {
-            document.Save(ApplicationHostConfigPath);
+            Document.Save(ApplicationHostConfigPath);
         }
 
         public void Dispose()
@@ -104,68 +101,72 @@ namespace Microsoft.Web.Administration
 
         public ConfigurationSection GetSection(string sectionPath)
         {
-            return new ConfigurationSection(document.Root, null, sectionPath);
+            return GetSection(sectionPath, null);
         }
 
-        /// <summary>The section as it applies to a location (a site); changes are written for that location.</summary>
+        /// <summary>
+        /// The section as it applies to a location (a site; null: the global one); changes are written there.
+        /// Like IIS for an undeclared section, it fails where the file has not the section's group.
+        /// </summary>
         public ConfigurationSection GetSection(string sectionPath, string locationPath)
         {
-            XElement location = document.Root.Elements("location").FirstOrDefault(l => (string)l.Attribute("path") == locationPath);
-            if (location == null) document.Root.Add(location = new XElement("location", new XAttribute("path", locationPath)));
-            return new ConfigurationSection(document.Root, location, sectionPath);
+            XElement root = document.Root;
+            if (root.Element(sectionPath.Split('/')[0]) == null)
+                throw new COMException(string.Format("The configuration section '{0}' cannot be read.", sectionPath));
+            XElement location = locationPath == null ? null : root.Elements("location").FirstOrDefault(l => (string)l.Attribute("path") == locationPath);
+            if (location == null && locationPath != null) root.Add(location = new XElement("location", new XAttribute("path", locationPath)));
+            IEnumerable<XElement> applying = new[] { location, root }.Where(e => e != null).Select(e => ServerManager.Element(e, sectionPath, false));
+            return new ConfigurationSection(applying.Where(e => e != null).ToList(), () => ServerManager.Element(location ?? root, sectionPath, true));
         }
     }
 
-    public class ConfigurationSection
+    /// <summary>An element as it applies: where it stands in the location first, then globally.</summary>
+    public class ConfigurationElement
     {
-        private readonly XElement root, location;
-        private readonly string path;
+        private readonly List<XElement> applying;
+        private readonly Func<XElement> writable;
 
-        internal ConfigurationSection(XElement root, XElement location, string path)
+        internal ConfigurationElement(List<XElement> applying, Func<XElement> writable)
         {
-            this.root = root;
-            this.location = location;
-            this.path = path;
+            this.applying = applying;
+            this.writable = writable;
         }
 
-        private IEnumerable<XElement> Applying()
-        {
-            XElement local = location == null ? null : ServerManager.Element(location, path, false);
-            XElement global = ServerManager.Element(root, path, false);
-            return new[] { local, global }.Where(e => e != null);
-        }
-
-        /// <summary>The attribute's value where the section applies (the location's first), or null.</summary>
+        /// <summary>The attribute's value where it is set first ("true"/"false" as bool), or null.</summary>
         public object this[string attributeName]
         {
-            get { return Applying().Select(e => (string)e.Attribute(attributeName)).FirstOrDefault(v => v != null); }
-            set { ServerManager.Element(location ?? root, path, true).SetAttributeValue(attributeName, value is bool ? value.ToString().ToLowerInvariant() : Convert.ToString(value)); }
+            get
+            {
+                string value = applying.Select(e => (string)e.Attribute(attributeName)).FirstOrDefault(v => v != null);
+                bool flag;
+                return bool.TryParse(value, out flag) ? (object)flag : value;
+            }
+            set { writable().SetAttributeValue(attributeName, value is bool ? value.ToString().ToLowerInvariant() : Convert.ToString(value)); }
         }
 
-        public ConfigurationElementCollection GetChildElement(string name)
+        public ConfigurationElement GetChildElement(string elementName)
         {
-            return new ConfigurationElementCollection(Applying().Select(e => e.Element(name)).Where(e => e != null));
+            return new ConfigurationElement(applying.Select(e => e.Element(elementName)).Where(e => e != null).ToList(),
+                () => ServerManager.Element(writable(), elementName, true));
         }
 
-        /// <summary>The "add" entries of the section's collection.</summary>
+        /// <summary>The "add" entries of the element's collection, the location's first.</summary>
         public ConfigurationElementCollection GetCollection()
         {
-            return new ConfigurationElementCollection(Applying());
+            ConfigurationElementCollection entries = new ConfigurationElementCollection();
+            entries.AddRange(applying.SelectMany(e => e.Elements("add")).Select(e => new ConfigurationElement(new List<XElement> { e }, () => e)));
+            return entries;
         }
     }
 
-    public class ConfigurationElementCollection : List<Dictionary<string, string>>
+    public class ConfigurationSection : ConfigurationElement
     {
-        internal ConfigurationElementCollection(IEnumerable<XElement> owners)
+        internal ConfigurationSection(List<XElement> applying, Func<XElement> writable) : base(applying, writable)
         {
-            foreach (XElement owner in owners)
-                AddRange(owner.Elements("add").Select(e => e.Attributes().ToDictionary(a => a.Name.LocalName, a => a.Value)));
-            Attributes = new Dictionary<string, string>();
-            foreach (XAttribute attribute in owners.SelectMany(o => o.Attributes()))
-                if (!Attributes.ContainsKey(attribute.Name.LocalName)) Attributes[attribute.Name.LocalName] = attribute.Value;
         }
+    }
 
-        /// <summary>The attributes of the collection's own element (the location's first).</summary>
-        public Dictionary<string, string> Attributes { get; private set; }
+    public class ConfigurationElementCollection : List<ConfigurationElement>
+    {
     }
 }

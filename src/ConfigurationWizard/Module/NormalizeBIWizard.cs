@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Xml.Serialization;
 using bms.Common.License;
 using bms.Common.Model;
@@ -51,6 +52,8 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Module
             NormalizeDWDBADB = new DBSetting(null);
             ConnectionType = PublishDB.ConnectionType;
             Memory_Module = new MemoryModule();
+            if (nbi.NBIApplication.MemorySize > 0) Memory_Module.MemorySize = nbi.NBIApplication.MemorySize;
+            if (nbi.NBIApplication.SearchMemorySize > 0) Memory_Module.SearchMemorySize = nbi.NBIApplication.SearchMemorySize;
             WebServer = new WebServer();
             VersionInfo = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             Request_DW_DB_Version = VersionInfo;
@@ -63,7 +66,7 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Module
             CurrentNormalizeConfig.NBI.DW_DBConnection = NormalizeDWDB.CurrentDB;
             CurrentNormalizeConfig.NBI.NBIApplication.MemorySize = Memory_Module.MemorySize;
             CurrentNormalizeConfig.NBI.NBIApplication.SearchMemorySize = Memory_Module.SearchMemorySize;
-            File.WriteAllText(ConfigFile, SerilizeObject(CurrentNormalizeConfig));
+            File.WriteAllText(ConfigFile, SerilizeObject(CurrentNormalizeConfig), Encoding.Unicode);
         }
 
         #region bound state
@@ -189,18 +192,16 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Module
         {
             object enabled = new ServerManager().GetApplicationHostConfiguration()
                 .GetSection("system.webServer/security/authentication/anonymousAuthentication", WebServer.IISWebSite)["enabled"];
-            return "true".Equals(enabled) ? "" : string.Format("Anonymous Authentication is not enabled for the web site [{0}].", WebServer.IISWebSite);
+            return true.Equals(enabled) ? "" : string.Format("Anonymous Authentication is not enabled for the web site [{0}].", WebServer.IISWebSite);
         }
 
         /// <summary>"" when the chosen site lets .dll requests through its request filtering, else the problem in words.</summary>
         public string CheckRequestfilteringfordll()
         {
-            ConfigurationElementCollection extensions = new ServerManager().GetApplicationHostConfiguration()
+            ConfigurationElement extensions = new ServerManager().GetApplicationHostConfiguration()
                 .GetSection("system.webServer/security/requestFiltering", WebServer.IISWebSite).GetChildElement("fileExtensions");
-            Dictionary<string, string> dll = extensions.FirstOrDefault(e => string.Equals(e["fileExtension"], ".dll", StringComparison.OrdinalIgnoreCase));
-            string allowUnlisted;
-            bool allowed = dll != null ? dll["allowed"] == "true"
-                : !extensions.Attributes.TryGetValue("allowUnlisted", out allowUnlisted) || allowUnlisted == "true";
+            ConfigurationElement dll = extensions.GetCollection().FirstOrDefault(e => string.Equals((string)e["fileExtension"], ".dll", StringComparison.OrdinalIgnoreCase));
+            bool allowed = !false.Equals(dll != null ? dll["allowed"] : extensions["allowUnlisted"]);
             return allowed ? "" : string.Format("Request Filtering of the web site [{0}] denies the file name extension .dll.", WebServer.IISWebSite);
         }
 

@@ -111,6 +111,7 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
             {
                 NormalizeBIWizard wiz = NormalizeBIWizard.GetInstance();
                 SOLDERALogger.SETUP.Info("The authentication of User Console is:" + wiz.UserAuthentication.ToString());
+                if (wiz.WebServer.IISWebSite == null && cbWebSiteList.Items.Count > 0) cbWebSiteList.SelectedIndex = 0;
 
                 if (NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.ContainAnalyzeLicense)
                 {

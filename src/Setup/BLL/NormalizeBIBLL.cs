@@ -25,16 +25,24 @@ namespace SOLDERA.NormalizeBI.Setup.BLL
         }
 
         #region IIS
-        /// <summary>Whether the IIS configuration is a web server host's (it holds system.applicationHost).</summary>
+        /// <summary>Whether the IIS configuration is a web server host's (its sites section opens).</summary>
         public static bool IISExists()
         {
-            return new ServerManager().IsApplicationHost;
+            try
+            {
+                new ServerManager().GetApplicationHostConfiguration().GetSection("system.applicationHost/sites");
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         /// <summary>Whether IIS's native configuration opens; its fault is thrown on.</summary>
         public static bool IsNativeIISavailable()
         {
-            new ServerManager().Dispose();
+            new ServerManager().GetApplicationHostConfiguration();
             return true;
         }
 
@@ -42,7 +50,7 @@ namespace SOLDERA.NormalizeBI.Setup.BLL
         public static bool HasClientCertificateMappingAuthentication()
         {
             return new ServerManager().GetApplicationHostConfiguration().GetSection("system.webServer/globalModules").GetCollection()
-                .Any(m => m.ContainsKey("name") && m["name"] == "CertificateMappingAuthenticationModule");
+                .Any(m => "CertificateMappingAuthenticationModule".Equals(m["name"]));
         }
         #endregion
 

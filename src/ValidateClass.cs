@@ -1375,7 +1375,11 @@ namespace SOLDERA.NormalizeBI
                     NormalizeBIWizard.GetInstance().UserAuthentication == ApplicationAuth.CAC
                     )
                 {
-                    return NormalizeBIBLL.IsNBIAdminUser(NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.NBIApplication);
+                    if (!NormalizeBIBLL.IsNBIAdminUser(NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.NBIApplication))
+                    {
+                        NormalizeBIWizard.GetInstance().ValidateMessage = Common.GetValueFromXAML("ServiceUserIsNotAdmin");
+                        return false;
+                    }
                 }
                 return true;
             }

@@ -18,7 +18,8 @@ namespace Tests
     {
         private readonly NormalizeBIWizard wizard = NormalizeBIWizard.GetInstance();
         private readonly string data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        private readonly DataPlatformServer server;
+        private readonly int port;
+        private DataPlatformServer server;
 
         public DataPlatformTests()
         {
@@ -26,7 +27,7 @@ namespace Tests
             foreach (string file in Directory.GetFiles("data/dataplatform")) File.Copy(file, Path.Combine(data, Path.GetFileName(file)));
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             server = new DataPlatformServer(port, data, "admin", "dp-secret");
             server.Start();
@@ -46,9 +47,17 @@ namespace Tests
             Directory.Delete(data, true);
         }
 
-        [Fact]
-        public void ValidateNormServiceKeepsTheSettingAndEndsAtTheLicenceRefusal()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ValidateNormServiceKeepsTheSettingAndEndsAtTheLicenceRefusal(bool formSignIn)
         {
+            if (formSignIn)
+            {
+                server.Stop();
+                server = new DataPlatformServer(port, data, "admin", "dp-secret", true);
+                server.Start();
+            }
             Assert.False(ValidateClass.ValidateNormService());
             Assert.Equal(Resource.ValidateClass_ValidateNormService_Can_not_get_right_info_from_Normalize_Service_, wizard.ValidateMessage);
             Assert.False(wizard.CurrentNormalizeConfig.NBI.ContainUserConsole);

@@ -35,13 +35,17 @@ namespace Tests
         {
             Environment.SetEnvironmentVariable("WINDOWS_ACCOUNTS_FILE", null);
             File.Delete(accounts);
+            X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            store.Remove(new X509Certificate2("data/ca.pem"));
+            store.Close();
         }
 
         [Fact]
         public void ValidateLdapFindsUsersAuthoritiesAndTheAdminsGroups()
         {
             Assert.True(ValidateClass.ValidateLDAP());
-            Assert.Equal(new List<string> { "alice", "bob", "Carol", "ldapadmin", "nobody" }, wizard.MyLDAP.UserList);
+            Assert.Equal(new List<string> { "alice", "bob", "Carol", "ivan", "ldapadmin", "nobody" }, wizard.MyLDAP.UserList);
             Assert.Equal(new List<string> { "UCAdmins", "UCUsers" }, wizard.MyLDAP.AuthoritiesList);
             Assert.True(wizard.MyLDAP.GroupGetSuccess);
         }
@@ -77,12 +81,15 @@ namespace Tests
         }
 
         [Fact]
-        public void ValidateServiceNeedsTheDirectoryUserInAnAdminGroup()
+        public void ValidateServiceNeedsTheDirectoryUserInAnAdminGroupWhateverHisDN()
         {
             wizard.ServiceUserName = "alice";
             Assert.True(ValidateClass.ValidateService());
+            wizard.ServiceUserName = "ivan";
+            Assert.True(ValidateClass.ValidateService());
             wizard.ServiceUserName = "bob";
             Assert.False(ValidateClass.ValidateService());
+            Assert.Equal(Common.GetValueFromXAML("ServiceUserIsNotAdmin"), wizard.ValidateMessage);
         }
 
         private CACConfig Cac(string certificate, string attribute)
@@ -110,7 +117,7 @@ namespace Tests
         public void ValidateCacFindsTheCertificateUsersGroups(string attribute, string userName)
         {
             CACConfig cac = Cac("alice.pem", attribute);
-            Assert.True(ValidateClass.ValidateCAC(wizard.MyLDAP.currentLDAP, cac));
+            Assert.True(ValidateClass.ValidateCAC(wizard.MyLDAP.currentLDAP, cac), wizard.ValidateMessage);
             Assert.Equal(userName, cac.UserName);
         }
 

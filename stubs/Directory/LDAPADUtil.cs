@@ -11,20 +11,23 @@ namespace bms.Common.Util
 {
     public static class LDAPADUtil
     {
+        // Mono's LDAP client can end the process when a connection closes (its reader thread meets the
+        // closed stream), so the searchers and their connections stay open while the program runs.
+        private static readonly List<DirectorySearcher> searchers = new List<DirectorySearcher>();
+
         private static List<string> Search(LDAPConfig ldap, string filter, string attribute, int limit)
         {
             // An empty password would bind anonymously: refuse it before binding.
             if (string.IsNullOrEmpty(ldap.Password)) throw new ArgumentException("The password of the LDAP account is empty.");
             string path = string.Format("LDAP://{0}:{1}/{2}", ldap.URL, ldap.Port, ldap.BaseDN);
-            using (DirectoryEntry root = new DirectoryEntry(path, ldap.UserName, ldap.Password, ldap.IsSSL ? AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.None))
-            using (DirectorySearcher searcher = new DirectorySearcher(root, filter, new[] { attribute }, SearchScope.Subtree))
-            {
-                searcher.SizeLimit = limit;
-                List<string> values = new List<string>();
-                foreach (SearchResult result in searcher.FindAll())
-                    values.Add(attribute == "distinguishedName" ? result.Path.Substring(result.Path.LastIndexOf('/') + 1) : result.Properties[attribute][0].ToString());
-                return values;
-            }
+            DirectoryEntry root = new DirectoryEntry(path, ldap.UserName, ldap.Password, ldap.IsSSL ? AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.None);
+            DirectorySearcher searcher = new DirectorySearcher(root, filter, new[] { attribute }, SearchScope.Subtree);
+            lock (searchers) searchers.Add(searcher);
+            searcher.SizeLimit = limit;
+            List<string> values = new List<string>();
+            foreach (SearchResult result in searcher.FindAll())
+                values.Add(attribute == "distinguishedName" ? result.Path.Substring(result.Path.IndexOf('/', "LDAP://".Length) + 1) : result.Properties[attribute][0].ToString());
+            return values;
         }
 
         private static string Escape(string value)

@@ -238,12 +238,26 @@ namespace SOLDERA.NormalizeBI.Setup.BLL
 
         public static bool IsOracle18C(DBConnectionBase db)
         {
-            return Convert.ToString(Scalar(db, null, OracleVersion)).StartsWith("18.");
+            return OracleRelease(db).StartsWith("18.");
         }
 
         public static bool IsOracle19C(DBConnectionBase db)
         {
-            return Convert.ToString(Scalar(db, null, OracleVersion)).StartsWith("19.");
+            return OracleRelease(db).StartsWith("19.");
+        }
+
+        /// <summary>The Oracle release, as "19.3.0.0.0"; "" when the database can't be read (the fault is logged).</summary>
+        private static string OracleRelease(DBConnectionBase db)
+        {
+            try
+            {
+                return Convert.ToString(Scalar(db, null, OracleVersion));
+            }
+            catch (Exception ex)
+            {
+                SOLDERALogger.SETUP.Error("Reading the Oracle release failed: ", ex);
+                return "";
+            }
         }
 
         public static bool IsUpgradeFileTabExist(DBConnectionBase db, string table)

@@ -4,6 +4,7 @@ using System.Linq;
 using bms.Common.Model;
 using Microsoft.Web.Administration;
 using SOLDERA.NormalizeBI.ConfigurationWizard.Module;
+using SOLDERA.NormalizeBI.Setup.BLL;
 
 namespace SOLDERA.NormalizeBI.IIS.Models
 {
@@ -69,8 +70,7 @@ namespace SOLDERA.NormalizeBI.IIS
             {
                 try
                 {
-                    new ServerManager().GetApplicationHostConfiguration();
-                    return true;
+                    return NormalizeBIBLL.IsNativeIISavailable();
                 }
                 catch (Exception)
                 {

@@ -132,7 +132,7 @@ namespace SOLDERA.NormalizeBI
             {
                 SOLDERALogger.SETUP.Error("Error occurred when validating IIS: ", ex);
                 NormalizeBIWizard.GetInstance().ValidateMessage = ex.Message;
-                throw;
+                return false;
             }
             return true;
         }
@@ -915,7 +915,10 @@ namespace SOLDERA.NormalizeBI
                         else
                         {
                             //has default db script name
-                            VerifyScriptConnection();
+                            if (!VerifyScriptConnection())
+                            {
+                                return false;
+                            }
                         }
                     }
                     catch (Exception ex)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using bms.Common.Model;
 using SOLDERA.NormalizeBI;
@@ -47,6 +48,9 @@ namespace Tests
             Assert.False(wizard.NextEnable);
 
             Assert.Throws<ArgumentException>(() => saml["InternalUser"]);
+
+            saml.RevocationMode = X509RevocationMode.NoCheck;
+            Assert.Equal(X509RevocationMode.NoCheck, wizard.CurrentNormalizeConfig.NBI.NBIApplication.SAML.RevocationMode);
         }
 
         [Fact]

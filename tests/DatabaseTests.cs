@@ -151,6 +151,12 @@ namespace Tests
             Assert.True(ValidateClass.ValidateBDWDB());
             Assert.True(wizard.ScriptNeedWarning);
             Assert.Contains("You've not saved the script", wizard.ValidateMessage);
+
+            wizard.LastDWConnect = wizard.NormalizeDWDB.CurrentDB;
+            wizard.DWSchemaPath = "NBDW.sql";
+            Serve(new[] { "nbdw:nbdw-pw" }, Answer(NormalizeBIBLL.TableCountSQLServer, 1, "DW_VERSION"), Answer(NormalizeBIBLL.DWVersion, "4.3.0"));
+            Assert.False(ValidateClass.ValidateBDWDB());
+            Assert.Equal(ExistingSchemaType.ImproperVersion, wizard.UseExistingSchema);
         }
 
         [Fact]

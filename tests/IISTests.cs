@@ -62,6 +62,12 @@ namespace Tests
             wizard.WebServer.IISWebSite = "Default Web Site";
             Assert.False(ValidateClass.ValidateIIS());
             Assert.Equal("The first binding of site should use SSL.", wizard.ValidateMessage);
+
+            wizard.WebServer.IISWebSite = "Removed Site";
+            new ValidateClass().DoWork(ValidateClass.ValidateIIS);
+            Assert.False(wizard.ValidateResult);
+            Assert.Equal(0, wizard.Refreshing);
+            Assert.NotEmpty(wizard.ValidateMessage);
         }
 
         [Fact]

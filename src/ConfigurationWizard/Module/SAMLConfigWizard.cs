@@ -238,7 +238,7 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Module
             get { return currentSAML.RevocationMode; }
             set
             {
-                currentSAML.RevocationMode = X509RevocationMode.Online;
+                currentSAML.RevocationMode = value;
                 this.NotifyPropertyChanged(p => p.RevocationMode);
             }
         }

@@ -54,8 +54,7 @@ namespace SOLDERA.NormalizeBI
             try
             {
                 if (NormalizeBIBLL.IsNativeIISavailable()) {
-                    IISServer _iisBLL = new IISServer();
-                    List<string> sites = _iisBLL.Sites;
+                    List<string> sites = new IISServer().Sites;
                     if (sites == null || sites.Count < 1)
                     {
                         return Common.GetValueFromXAML("IISwebsitelistisnull");
@@ -94,38 +93,30 @@ namespace SOLDERA.NormalizeBI
                         SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateIIS_IIS_service_is_not_detected__Please_make_sure_it_is_started_;
                     return false;
                 }
-                ApplicationAuth userAuthentication = NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.NBIApplication.UserAuthentication;
-                if (userAuthentication == ApplicationAuth.CAC)
+                if (NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.NBIApplication.UserAuthentication == ApplicationAuth.CAC)
                 {
-                    string iISWebSite = NormalizeBIWizard.GetInstance().WebServer.IISWebSite;
-                    SOLDERALogger.SETUP.InfoFormat("Checking web site binding: [{0}]...", new object[] { iISWebSite });
-                    IISSite site = new IISSite(iISWebSite);
+                    string iisWebSite = NormalizeBIWizard.GetInstance().WebServer.IISWebSite;
+                    SOLDERALogger.SETUP.InfoFormat("Checking web site binding: [{0}]...", iisWebSite);
+                    IISSite site = new IISSite(iisWebSite);
                     // First binding of site should use SSL
-                    bool isSSL = site.IsSSLWebSite();
-                    if (!isSSL)
+                    if (!site.IsSSLWebSite())
                     {
-                        SOLDERALogger.SETUP.ErrorFormat("The first binding of site should use SSL.", new object[0]);
+                        SOLDERALogger.SETUP.Error("The first binding of site should use SSL.");
                         NormalizeBIWizard.GetInstance().ValidateMessage = "The first binding of site should use SSL.";
                         return false;
                     }
-                    SOLDERALogger.SETUP.InfoFormat("Checking if the Client Certificate Mapping Authentication is installed...", new object[0]);
+                    SOLDERALogger.SETUP.Info("Checking if the Client Certificate Mapping Authentication is installed...");
                     // Need to enable Client Certificate Mapping Authentication
-                    bool hasClientCertificateMappingAuthentication = NormalizeBIBLL.HasClientCertificateMappingAuthentication();
-                    if (!hasClientCertificateMappingAuthentication)
+                    if (!NormalizeBIBLL.HasClientCertificateMappingAuthentication())
                     {
-                        SOLDERALogger.SETUP.ErrorFormat("Need to install and enable the component of IIS [Client Certificate Mapping Authentication], RESTART IIS after installed.", new object[0]);
+                        SOLDERALogger.SETUP.Error("Need to install and enable the component of IIS [Client Certificate Mapping Authentication], RESTART IIS after installed.");
                         NormalizeBIWizard.GetInstance().ValidateMessage = "Need to install and enable the component of IIS [Client Certificate Mapping Authentication], RESTART IIS after installed.";
                         return false;
                     }
-                    SOLDERALogger.SETUP.InfoFormat("Enabling the Client Certificate Mapping Authentication...", new object[0]);
-                    IISServer iISServer = new IISServer();
-                    iISServer.EnableClientCertificateMappingAuthentication();
-                    SOLDERALogger.SETUP.InfoFormat("Updating the [{0}] UploadReadAheadSize value...", new object[]
-					{
-						iISWebSite
-					});
-                    int siteUploadReadAheadSize = NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.NBIApplication.SiteUploadReadAheadSize;
-                    site.UpdateUploadReadAheadSize(siteUploadReadAheadSize);
+                    SOLDERALogger.SETUP.Info("Enabling the Client Certificate Mapping Authentication...");
+                    new IISServer().EnableClientCertificateMappingAuthentication();
+                    SOLDERALogger.SETUP.InfoFormat("Updating the [{0}] UploadReadAheadSize value...", iisWebSite);
+                    site.UpdateUploadReadAheadSize(NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.NBIApplication.SiteUploadReadAheadSize);
                 }
             }
             catch (Exception ex)
@@ -254,7 +245,7 @@ namespace SOLDERA.NormalizeBI
                 iCount++;
                 if (string.IsNullOrWhiteSpace(tResult) || tResult.StartsWith("Error"))
                 {
-                    SOLDERALogger.SETUP.InfoFormat(Resource.ValidateClass_GetNormalizeLicense_Try_to_get_information_from_Normalize_Service__Times__0_, new object[] { (iCount), url });
+                    SOLDERALogger.SETUP.InfoFormat(Resource.ValidateClass_GetNormalizeLicense_Try_to_get_information_from_Normalize_Service__Times__0_, iCount, url);
                     System.Threading.Thread.Sleep(10000);//10 seconds for every trying.
                 }
             }
@@ -286,7 +277,7 @@ namespace SOLDERA.NormalizeBI
                 iCount++;
                 if (string.IsNullOrWhiteSpace(tResult) || tResult.StartsWith("Error"))
                 {
-                    SOLDERALogger.SETUP.InfoFormat(Resource.ValidateClass_GetNormalizeLicense_Try_to_get_information_from_Normalize_Service__Times__0_, new object[] { (iCount), url });
+                    SOLDERALogger.SETUP.InfoFormat(Resource.ValidateClass_GetNormalizeLicense_Try_to_get_information_from_Normalize_Service__Times__0_, iCount, url);
                     System.Threading.Thread.Sleep(10000);//10 seconds for every trying.
                 }
             }
@@ -328,7 +319,7 @@ namespace SOLDERA.NormalizeBI
                 if (!NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.ContainUserConsole)
                 {
                     //User console license is required to proceed.
-                    return string.Format(Resource.ValidateClass_GetNormalizeLicense_Your_license_does_not_contain_User_Console_and_Analyze_feature__You_can_not_use_the_wizar_, new object[] { "Welrotec User Console" });
+                    return string.Format(Resource.ValidateClass_GetNormalizeLicense_Your_license_does_not_contain_User_Console_and_Analyze_feature__You_can_not_use_the_wizar_, "Welrotec User Console");
                 }
             }
             catch (Exception e)
@@ -436,8 +427,7 @@ namespace SOLDERA.NormalizeBI
                 doc.LoadXml(strReturn);
                 string kpFilesContext = doc.DocumentElement.InnerText;
                 SyncKPFiles(kpFilesContext);
-                nwAccount.currentAccount4Security.Password = nwAccount.currentAccount4Security.Password;
-            }
+                            }
             catch (Exception e)
             {
                 SOLDERALogger.SETUP.Error("Error occurred when getting KP file from Data Platform: ", e);
@@ -450,15 +440,13 @@ namespace SOLDERA.NormalizeBI
         {
             if (System.IO.File.Exists(filePath))
             {
-                SOLDERALogger.DEFAULT.InfoFormat("SyncKPFiles, remove the file.[{0}]", new object[] { filePath });
+                SOLDERALogger.DEFAULT.InfoFormat("SyncKPFiles, remove the file.[{0}]", filePath);
                 System.IO.File.Delete(filePath);
             }
         }
 
         private static void WriteToFile(string filePath, string fileContext)
         {
-            string fileName = filePath;
-
             if (string.IsNullOrEmpty(fileContext))
             {
                 //it's safer to remove the null context file, aklways 
@@ -466,11 +454,11 @@ namespace SOLDERA.NormalizeBI
             }
             else
             {
-                using (StreamWriter sr = new StreamWriter(new FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write)))
+                using (StreamWriter sr = new StreamWriter(new FileStream(filePath, FileMode.Create, FileAccess.Write)))
                 {
                     sr.Write(fileContext);
                     sr.Flush();
-                    SOLDERALogger.DEFAULT.InfoFormat("SyncKPFiles, write the file.[{0}]", new object[] { fileName });
+                    SOLDERALogger.DEFAULT.InfoFormat("SyncKPFiles, write the file.[{0}]", filePath);
                 }
             }
         }
@@ -484,18 +472,18 @@ namespace SOLDERA.NormalizeBI
             }
             Dictionary<string, string> contexts = CommonUtil.JsonDeserialize<Dictionary<string, string>>(kpFilesContext);
 
-            string akeyByte = EncryptUtil.SafeDecode(contexts["akey"]);
-            string kpfileByte = EncryptUtil.SafeDecode(contexts["rkey"]);
+            string akeyContent = EncryptUtil.SafeDecode(contexts["akey"]);
+            string kpContent = EncryptUtil.SafeDecode(contexts["rkey"]);
 
             string tomcatWebFolder = Path.Combine(NormalizeBIBLL.GetInstallPath(), @"Tools\Tomcat\webapps\soldera\WEB-INF\conf\");
 
-            if (!EncryptUtil.IsSameAKey(EncryptUtil.SafeEncode(MyCalculateMD5Hash(akeyByte))))
+            if (!EncryptUtil.IsSameAKey(EncryptUtil.SafeEncode(MyCalculateMD5Hash(akeyContent))))
             {
                 if (automode)
                 {
                     string akeyFileName = "akey.txt";
-                    WriteToFile(Path.Combine(NormalizeBIBLL.GetInstallPath(), @"Bin", akeyFileName), akeyByte);
-                    WriteToFile(tomcatWebFolder + akeyFileName, akeyByte);
+                    WriteToFile(Path.Combine(NormalizeBIBLL.GetInstallPath(), @"Bin", akeyFileName), akeyContent);
+                    WriteToFile(tomcatWebFolder + akeyFileName, akeyContent);
                     SOLDERALogger.SETUP.Info("SyncKPFiles, The akey overwrited.");
                 }
                 else
@@ -506,13 +494,13 @@ namespace SOLDERA.NormalizeBI
 
             //double reassure akey load
             EncryptUtil.InitAES(true);
-            if (!EncryptUtil.IsSameRKey(EncryptUtil.SafeEncode(MyCalculateMD5Hash(kpfileByte))))
+            if (!EncryptUtil.IsSameRKey(EncryptUtil.SafeEncode(MyCalculateMD5Hash(kpContent))))
             {
                 if (automode)
                 {
                     string kpfileFileName = "kp.json";
-                    WriteToFile(Path.Combine(NormalizeBIBLL.GetInstallPath(), @"Bin", kpfileFileName), kpfileByte);
-                    WriteToFile(tomcatWebFolder + kpfileFileName, kpfileByte);
+                    WriteToFile(Path.Combine(NormalizeBIBLL.GetInstallPath(), @"Bin", kpfileFileName), kpContent);
+                    WriteToFile(tomcatWebFolder + kpfileFileName, kpContent);
                     SOLDERALogger.SETUP.Info("SyncKPFiles, The kp.json overwrited.");
                 }
                 else
@@ -554,46 +542,45 @@ namespace SOLDERA.NormalizeBI
             {
                 //check if the memory size matches requirement for Console and Search services
                 int availableSize = NormalizeBIWizard.GetInstance().Memory_Module.AvailableSize;
-                string isSuggestionMessage = "";
-                int searchUsedMemSize = NormalizeBIWizard.GetInstance().Memory_Module.SearchMemorySize;
+                string suggestionMessage = "";
                 if (memorySize < MemoryModule.SuggestMinValue)
                 {
-                    isSuggestionMessage = string.Format(SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_Memory_size_can_not_less_than__0__, new object[] { "Maximum RAM" });
-                    SOLDERALogger.SETUP.Warn(isSuggestionMessage);
+                    suggestionMessage = string.Format(SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_Memory_size_can_not_less_than__0__, "Maximum RAM");
+                    SOLDERALogger.SETUP.Warn(suggestionMessage);
                 }
                 if (memorySize > availableSize)
                 {
-                    isSuggestionMessage = string.Format(SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_Memory_size_can_not_higer_than__0__, new object[] { "Maximum RAM", "Welrotec User Console" });
-                    SOLDERALogger.SETUP.Warn(isSuggestionMessage);
+                    suggestionMessage = string.Format(SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_Memory_size_can_not_higer_than__0__, "Maximum RAM", "Welrotec User Console");
+                    SOLDERALogger.SETUP.Warn(suggestionMessage);
                 }
-                if (searchUsedMemSize < MemoryModule.SuggestSearchMinValue)
+                if (searchMemorySize < MemoryModule.SuggestSearchMinValue)
                 {
-                    isSuggestionMessage = string.Format(SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_Memory_size_can_not_less_than__0__, new object[] { "Maximum Search RAM" });
-                    SOLDERALogger.SETUP.Warn(isSuggestionMessage);
+                    suggestionMessage = string.Format(SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_Memory_size_can_not_less_than__0__, "Maximum Search RAM");
+                    SOLDERALogger.SETUP.Warn(suggestionMessage);
                 }
-                if (searchUsedMemSize > availableSize)
+                if (searchMemorySize > availableSize)
                 {
-                    isSuggestionMessage = string.Format(SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_Memory_size_can_not_higer_than__0__, new object[] { "Maximum Search RAM", "Welrotec User Console" });
-                    SOLDERALogger.SETUP.Warn(isSuggestionMessage);
+                    suggestionMessage = string.Format(SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_Memory_size_can_not_higer_than__0__, "Maximum Search RAM", "Welrotec User Console");
+                    SOLDERALogger.SETUP.Warn(suggestionMessage);
                 }
-                if ((searchUsedMemSize + memorySize) > availableSize)
+                if ((searchMemorySize + memorySize) > availableSize)
                 {
-                    isSuggestionMessage = string.Format(
-                        SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_The_total_allotted_memory_for_both_components_exceeds_the_total_available_memory_on_the_machine__This_may_result_in_unexplained_errors_and_performance_issues_when_using_the_SOLDERA_User_Console_);
-                    SOLDERALogger.SETUP.Warn(isSuggestionMessage);
+                    suggestionMessage =
+                        SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_The_total_allotted_memory_for_both_components_exceeds_the_total_available_memory_on_the_machine__This_may_result_in_unexplained_errors_and_performance_issues_when_using_the_SOLDERA_User_Console_;
+                    SOLDERALogger.SETUP.Warn(suggestionMessage);
                 }
-                MemoryModule.WarnMessage = isSuggestionMessage;
+                MemoryModule.WarnMessage = suggestionMessage;
                 return true;
             }
             else
             {
                 if (memorySize < MemoryModule.MinValue)
                 {
-                    NormalizeBIWizard.GetInstance().ValidateMessage = string.Format(SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_The_assigned_memory_can_not_below_the_minimum_memory_, new object[] { MemoryModule.MinValue });
+                    NormalizeBIWizard.GetInstance().ValidateMessage = string.Format(SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_The_assigned_memory_can_not_below_the_minimum_memory_, MemoryModule.MinValue);
                 }
                 if (searchMemorySize < MemoryModule.MinSearchValue)
                 {
-                    NormalizeBIWizard.GetInstance().ValidateMessage = string.Format(SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_The_assigned_search_memory_must_be_equal_to_or_greater_than_the_minimum_memory_requirement___0__MB__, new object[] { MemoryModule.MinSearchValue });
+                    NormalizeBIWizard.GetInstance().ValidateMessage = string.Format(SOLDERA.NormalizeBI.ConfigurationWizard.I18N.Resource.ValidateClass_ValidateMemory_The_assigned_search_memory_must_be_equal_to_or_greater_than_the_minimum_memory_requirement___0__MB__, MemoryModule.MinSearchValue);
                 }
                 if (memorySize + searchMemorySize > physicalSize)
                 {
@@ -1020,14 +1007,14 @@ namespace SOLDERA.NormalizeBI
         public static bool NeedResetLDAP()
         {
             NormalizeBIWizard wizard = NormalizeBIWizard.GetInstance();
-            SOLDERALogger.SETUP.DebugFormat("Group count:{0}", new object[] { wizard.GroupRoleMaps.Count });
+            SOLDERALogger.SETUP.DebugFormat("Group count:{0}", wizard.GroupRoleMaps.Count);
             wizard.MyLDAP.currentLDAP.ChangedGroupRoleMap = null;
             wizard.CurrentNormalizeConfig.NBI.NBIApplication.GroupRoleMaps = new List<GroupRoleMap>();
             bool hasAdmin = false;
-            SOLDERALogger.SETUP.DebugFormat("Group 1count:{0}", new object[] { wizard.GroupRoleMaps.Count });
+            SOLDERALogger.SETUP.DebugFormat("Group 1count:{0}", wizard.GroupRoleMaps.Count);
             foreach (GroupRoleMap maps in wizard.GroupRoleMaps)
             {
-                SOLDERALogger.SETUP.DebugFormat("Group:{0} AuthName:{1}", new object[] { maps.GroupName, maps.AuthName });
+                SOLDERALogger.SETUP.DebugFormat("Group:{0} AuthName:{1}", maps.GroupName, maps.AuthName);
                 if (maps.AuthName == "Admin")
                 {
                     hasAdmin = true;
@@ -1074,24 +1061,22 @@ namespace SOLDERA.NormalizeBI
             {
                 if (wizard.CurrentNormalizeConfig.NBI.NBIApplication.GroupRoleMaps != null)
                 {
-                    foreach (GroupRoleMap map in wizard.CurrentNormalizeConfig.NBI.NBIApplication.GroupRoleMaps)
+                    foreach (GroupRoleMap currentMap in wizard.CurrentNormalizeConfig.NBI.NBIApplication.GroupRoleMaps)
                     {
-                        GroupRoleMap currentMap = map;
                         bool isNotExist = true;
                         if (wizard.CurrentNormalizeConfig.NBI.NBIApplication.LastGroupRoleMapping != null)
                         {
                             foreach (GroupRoleMap lastMap in wizard.CurrentNormalizeConfig.NBI.NBIApplication.LastGroupRoleMapping)
                             {
-                                GroupRoleMap tempMap = lastMap;
                                 //compare current map and last map ;if the groupname is same then judge if the authname is same;
                                 //not same mean has be changed,otherwise compare the next record.
                                 //only for added group compare is break.otherwise the next current group compare is lose because of last map has be fount.
-                                if (String.Compare(currentMap.GroupName, tempMap.GroupName, true) == 0)
+                                if (String.Compare(currentMap.GroupName, lastMap.GroupName, true) == 0)
                                 {
                                     isNotExist = false;
-                                    if (String.Compare(currentMap.AuthName, tempMap.AuthName, true) != 0)
+                                    if (String.Compare(currentMap.AuthName, lastMap.AuthName, true) != 0)
                                     {
-                                        resultList.Add(new string[] { tempMap.GroupName, currentMap.GroupName, currentMap.AuthName });
+                                        resultList.Add(new string[] { lastMap.GroupName, currentMap.GroupName, currentMap.AuthName });
                                     }
                                     break;
                                 }
@@ -1108,17 +1093,15 @@ namespace SOLDERA.NormalizeBI
                         }
                     }
                 }
-                foreach (GroupRoleMap map in wizard.CurrentNormalizeConfig.NBI.NBIApplication.LastGroupRoleMapping)
+                foreach (GroupRoleMap lastMap in wizard.CurrentNormalizeConfig.NBI.NBIApplication.LastGroupRoleMapping)
                 {
-                    GroupRoleMap lastMap = map;
                     bool isNotExist = true;
                     if (wizard.CurrentNormalizeConfig.NBI.NBIApplication.GroupRoleMaps != null)
                     {
                         foreach (GroupRoleMap currentMap in wizard.CurrentNormalizeConfig.NBI.NBIApplication.GroupRoleMaps)
                         {
-                            GroupRoleMap tempMap = currentMap;
                             //compare last map and current map ;if the groupname is same then the record has be exsit;otherwise the group is be deleted now;
-                            if (String.Compare(tempMap.GroupName, lastMap.GroupName, true) == 0)
+                            if (String.Compare(currentMap.GroupName, lastMap.GroupName, true) == 0)
                             {
                                 isNotExist = false;
                                 break;
@@ -1163,7 +1146,7 @@ namespace SOLDERA.NormalizeBI
 
         public static bool? RegisterCertificate(string cInfo, string Extension)
         {
-            SOLDERALogger.SETUP.InfoFormat("Import LDAP/AD root CA certificate", new object[0]);
+            SOLDERALogger.SETUP.Info("Import LDAP/AD root CA certificate");
             NormalizeBIWizard.GetInstance().MyLDAP.ImportingCertificate = true;
             try
             {
@@ -1175,7 +1158,7 @@ namespace SOLDERA.NormalizeBI
 
                 File.WriteAllText(tempCertFile, cInfo, Encoding.Default);
 
-                SOLDERALogger.SETUP.DebugFormat("Root CA certificate is saved temporarily. [{0}]", new object[] { tempCertFile });
+                SOLDERALogger.SETUP.DebugFormat("Root CA certificate is saved temporarily. [{0}]", tempCertFile);
                 if (!NormalizeBIBLL.ImportCertificate2Local(tempCertFile, NormalizeBIWizard.GetInstance().MyLDAP.currentLDAP))
                 {
                     if (
@@ -1184,7 +1167,7 @@ namespace SOLDERA.NormalizeBI
                     else
                         NormalizeBIWizard.GetInstance().MyLDAP.IsCertificateSucceed = null;
                 }
-                SOLDERALogger.SETUP.InfoFormat("Certificate is imported? [{0}]", new object[] { NormalizeBIWizard.GetInstance().MyLDAP.IsCertificateSucceed });
+                SOLDERALogger.SETUP.InfoFormat("Certificate is imported? [{0}]", NormalizeBIWizard.GetInstance().MyLDAP.IsCertificateSucceed);
             }
             catch (Exception ex)
             {
@@ -1411,8 +1394,7 @@ namespace SOLDERA.NormalizeBI
                 var bytes = System.Text.Encoding.UTF8.GetBytes(cacSetting.CertificateContent);
                 var theCert = new X509Certificate2(bytes);
                 string errMsg;
-                var t = CertificateUtil.VerifyCert(theCert, caThumprints, out errMsg);
-                if (!t)
+                if (!CertificateUtil.VerifyCert(theCert, caThumprints, out errMsg))
                 {
                     NormalizeBIWizard.GetInstance().ValidateMessage = errMsg;
                     return false;

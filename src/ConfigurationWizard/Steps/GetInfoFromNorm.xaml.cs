@@ -46,7 +46,7 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
                 SOLDERALogger.SETUP.Debug("UI: License", e);
                 MessageBox.Show(this.GetType() + ": " + e.Message);
             }
-            this.Title = I18N.Resource.GetInfoFromNorm_GetInfoFromNorm_Get_Security_Information; ;
+            this.Title = I18N.Resource.GetInfoFromNorm_GetInfoFromNorm_Get_Security_Information;
         }
 
          /// <summary>
@@ -219,14 +219,14 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
                 ServiceWhenSAMLEnabled.GetService().PreStep = this;
             }
 
-            string hPort = ((ComboBoxItem)ComboBoxHttp.SelectedItem).Content.ToString().Trim();
+            string protocol = ((ComboBoxItem)ComboBoxHttp.SelectedItem).Content.ToString().Trim();
             // The protocol is stored again from the current selection, in case SelectionChanged
             // did not run for it.
-            if (hPort.ToLower().Trim() == "http")
+            if (protocol.ToLower().Trim() == "http")
             {
                 SOLDERA.NormalizeBI.ConfigurationWizard.Module.NormalizeBIWizard.GetInstance().NormalizeWebAccount.IsHttps = false;
             }
-            if (hPort.ToLower().Trim() == "https")
+            if (protocol.ToLower().Trim() == "https")
             {
                 SOLDERA.NormalizeBI.ConfigurationWizard.Module.NormalizeBIWizard.GetInstance().NormalizeWebAccount.IsHttps = true;
             }
@@ -278,7 +278,6 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
                     return false;
                 }
             }
-            SOLDERA.NormalizeBI.ConfigurationWizard.Module.NormalizeBIWizard.GetInstance().NormalizeWebAccount.UserName = SOLDERA.NormalizeBI.ConfigurationWizard.Module.NormalizeBIWizard.GetInstance().NormalizeWebAccount.UserName;
             return true;
         }
 
@@ -331,11 +330,11 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
                 xml.LoadXml(returnFile);
                 XmlElement root = xml.DocumentElement;
                 XmlElement secondDocumentElement = root.SelectSingleNode("NormalizeBI") as XmlElement;
-                XmlElement AparyAPI = secondDocumentElement.SelectSingleNode("NBIApplication") as XmlElement;
+                XmlElement nbiApplication = secondDocumentElement.SelectSingleNode("NBIApplication") as XmlElement;
 
                 // Every child must be an element. A comment or text node makes the cast throw,
                 // which ends the loop and is logged below.
-                foreach (XmlElement e in AparyAPI.ChildNodes)
+                foreach (XmlElement e in nbiApplication.ChildNodes)
                 {
                     if (String.Equals(e.Name, "ServicePassword", StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -389,8 +388,8 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
             // This also fires when ReadProperty or UserControl_Loaded set SelectedIndex, so the
             // port defaults apply on load too. It needs a selected item whose text is "HTTP" or
             // "HTTPS", in any case.
-            string hPort = ((ComboBoxItem)ComboBoxHttp.SelectedItem).Content.ToString().Trim();
-            if (hPort.ToLower().Trim() == "http")
+            string protocol = ((ComboBoxItem)ComboBoxHttp.SelectedItem).Content.ToString().Trim();
+            if (protocol.ToLower().Trim() == "http")
             {
                 SOLDERA.NormalizeBI.ConfigurationWizard.Module.NormalizeBIWizard.GetInstance().NormalizeWebAccount.IsHttps = false;
                 if (SOLDERA.NormalizeBI.ConfigurationWizard.Module.NormalizeBIWizard.GetInstance().NormalizeWebAccount.Port < 1 ||
@@ -399,7 +398,7 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
                     SOLDERA.NormalizeBI.ConfigurationWizard.Module.NormalizeBIWizard.GetInstance().NormalizeWebAccount.Port = 80;
                 }
             }
-            if (hPort.ToLower().Trim() == "https")
+            if (protocol.ToLower().Trim() == "https")
             {
                 SOLDERA.NormalizeBI.ConfigurationWizard.Module.NormalizeBIWizard.GetInstance().NormalizeWebAccount.IsHttps = true;
                 if (SOLDERA.NormalizeBI.ConfigurationWizard.Module.NormalizeBIWizard.GetInstance().NormalizeWebAccount.Port < 1 ||

@@ -163,7 +163,7 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
             NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.Account4Security.Password = NormalizeBIWizard.GetInstance().MySAML.InternalUserPassword;
             NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.Account4Security.Port = port;
             // The comparison is exact and case-sensitive, so "HTTPS" gives false.
-            NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.Account4Security.IsHttps = item.GetStrValueByKey("Protocol") == "https" ? true : false; ;
+            NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.Account4Security.IsHttps = item.GetStrValueByKey("Protocol") == "https";
             NormalizeBIWizard.GetInstance().CurrentNormalizeConfig.NBI.Account4Security.Host = "localhost";
 
             MemoryConfig.GetInstance().PreStep = this;

@@ -86,8 +86,7 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
         /// </summary>
         public void SetValidateApi()
         {
-            bool isUserGroupsEmpty = IsUserGroupsEmpty();
-            if (!isUserGroupsEmpty)
+            if (!IsUserGroupsEmpty())
             {
                 ValidateClass.vd = ValidateClass.ValidateServiceIIS;
             }
@@ -173,8 +172,8 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(content);
                 XmlElement ele = doc.DocumentElement;
-                XmlElement eleChildl = ele.SelectSingleNode("NormalizeBI") as XmlElement;
-                XmlElement appEle = eleChildl.SelectSingleNode("NBIApplication") as XmlElement;
+                XmlElement normalizeBI = ele.SelectSingleNode("NormalizeBI") as XmlElement;
+                XmlElement appEle = normalizeBI.SelectSingleNode("NBIApplication") as XmlElement;
                 foreach (XmlElement node in appEle.ChildNodes)
                 {
                     if (string.Equals(node.Name, "ServicePassword", StringComparison.InvariantCultureIgnoreCase))
@@ -287,8 +286,7 @@ namespace SOLDERA.NormalizeBI.ConfigurationWizard.Steps
         {
             try
             {
-                bool isUserGroupsEmpty = IsUserGroupsEmpty();
-                if (!isUserGroupsEmpty)
+                if (!IsUserGroupsEmpty())
                 {
                     ValidateClass.ValidateService();
                 }

@@ -427,7 +427,7 @@ namespace SOLDERA.NormalizeBI
                 doc.LoadXml(strReturn);
                 string kpFilesContext = doc.DocumentElement.InnerText;
                 SyncKPFiles(kpFilesContext);
-                            }
+            }
             catch (Exception e)
             {
                 SOLDERALogger.SETUP.Error("Error occurred when getting KP file from Data Platform: ", e);
